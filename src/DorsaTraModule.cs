@@ -27,11 +27,15 @@ namespace Celeste.Mod.DorsaTra {
             // a handler twice or leave one attached.
             Entities.FreezeBooster.Hooks.Hook();
             Entities.WaterBlock.Hooks.Hook();
+            Entities.FractionRefill.Hooks.Hook();
+            Entities.FeatherMinigameNonSoftlock.Hooks.Hook();
         }
 
         public override void Unload() {
             Entities.FreezeBooster.Hooks.Unhook();
             Entities.WaterBlock.Hooks.Unhook();
+            Entities.FractionRefill.Hooks.Unhook();
+            Entities.FeatherMinigameNonSoftlock.Hooks.Unhook();
         }
     }
 }

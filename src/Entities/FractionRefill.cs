@@ -56,6 +56,7 @@ namespace Celeste.Mod.DorsaTra.Entities {
                 // Turned off before the respawn routine starts so one touch cannot refill twice.
                 Collidable = false;
                 Add(new Coroutine(RefillRoutine(player), true));
+                // Respawns after 2.5 seconds, but only after a use that worked.
                 respawnTimer = 2.5f;
             }
         }
@@ -71,8 +72,10 @@ namespace Celeste.Mod.DorsaTra.Entities {
             float f = dashCount - d;
             float dashes = player.Dashes + (GetDashFraction(player) ?? 0f);
 
+            // Low stamina alone is enough, as vanilla refills require (they need 20).
             if (dashes < dashCount || player.Stamina < 20f) {
                 SetDashFraction(player, f);
+                // Any nonzero fraction is counted as one whole extra dash here.
                 player.Dashes = d + (int) System.Math.Ceiling((decimal) f);
                 player.RefillStamina();
                 return true;

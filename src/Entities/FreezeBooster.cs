@@ -123,6 +123,18 @@ namespace Celeste.Mod.DorsaTra.Entities {
             }
         }
 
+        /// <summary>
+        /// Update pins the ice sprite at zero, so the wiggle of a bounce is applied only while
+        /// drawing: the sprite is offset along moveWiggleDir by the wiggler's value.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void Render() {
+            Vector2 position = sprite.Position;
+            sprite.Position += moveWiggleDir * moveWiggler.Value * 3f;
+            base.Render();
+            sprite.Position = position;
+        }
+
         internal static partial class Hooks {
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void Hook() {
@@ -135,6 +147,24 @@ namespace Celeste.Mod.DorsaTra.Entities {
                 On.Celeste.Booster.OnPlayer -= Booster_OnPlayer;
                 On.Celeste.Booster.Respawn -= Booster_Respawn;
 			}
+
+			/// <summary>
+			/// Runs for every Booster but acts only on a FreezeBooster in ice mode: frozen, it can't be
+			/// entered, so the player is bounced off its centre and it wiggles away from the player.
+			/// Every other case enters through orig.
+			/// </summary>
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			public static void Booster_OnPlayer(On.Celeste.Booster.orig_OnPlayer orig, Booster self, Player player) {
+                if (self is FreezeBooster booster && booster.iceMode) {
+                    Audio.Play("event:/game/06_reflection/feather_state_bump", booster.Position);
+                    player.PointBounce(booster.Center);
+                    booster.moveWiggleDir = (booster.Center - player.Center).SafeNormalize(Vector2.UnitY);
+                    booster.moveWiggler.Start();
+                    return;
+                }
+
+                orig(self, player);
+            }
 
 			/// <summary>
 			/// Runs for every Booster but acts only on FreezeBooster. The sprite is rebuilt before

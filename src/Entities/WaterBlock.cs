@@ -1,7 +1,6 @@
 using Celeste;
 using Monocle;
 using MonoMod.Cil;
-using MonoMod.ModInterop;
 using MonoMod.RuntimeDetour;
 using MonoMod.Utils;
 using System;
@@ -41,6 +40,7 @@ namespace Celeste.Mod.DorsaTra.Entities
         public bool DoLeftSurfaceTension;
         public bool DoRightSurfaceTension;
         public Tension playerTopTension;
+        public Tension playerBottomTension;
         public Tension playerLeftTension;
         public Tension playerRightTension;
         public Color color;
