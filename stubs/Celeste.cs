@@ -365,8 +365,8 @@ namespace Celeste {
 
     /// <summary>
     /// Falls in the normal state, swims through SwimUpdate while in water, is held in place while
-    /// boosting or a dummy; enters triggers and touches player colliders after moving. It has no
-    /// dash of its own.
+    /// boosting or a dummy; enters triggers and, unless inside a booster, touches player colliders
+    /// after moving. It has no dash of its own.
     /// </summary>
     [Tracked]
     public class Player : Actor {
@@ -426,7 +426,7 @@ namespace Celeste {
                 }
             }
             foreach (PlayerCollider collider in Scene.Tracker.GetComponents<PlayerCollider>()) {
-                if (collider.Entity?.Collidable == true) {
+                if (collider.Entity?.Collidable == true && StateMachine.State != StBoost) {
                     collider.Check(this);
                 }
             }
