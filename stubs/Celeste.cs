@@ -2,6 +2,7 @@
 // with the members the mod reaches. Sound, rumble, particles, bloom, displacement and shakes do
 // nothing. Player.SwimUpdate, Water.Update, Water.Surface.Update and BreathingMinigame.Routine hold
 // the IL shapes the mod's IL hooks look for; the On hooks chain around the bodies named orig_*.
+// The breathing challenge completes on its own: Routine sets Completed after 2 s of breathing.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,9 +13,9 @@ using Monocle;
 using MonoMod;
 
 namespace Celeste {
-    public enum PlayerSpriteMode { Madeline, MadelineNoBackpack, Badeline }
+    public enum PlayerSpriteMode { Madeline }
     public enum RumbleStrength { Light, Medium, Strong, Climb }
-    public enum RumbleLength { Short, Medium, Long }
+    public enum RumbleLength { Short, Medium }
 
     public class EntityData {
         public string Name;

@@ -83,7 +83,7 @@ namespace Celeste.Mod {
             return level;
         }
 
-        public static EntityData ReadEntityData(JsonElement entity) {
+        private static EntityData ReadEntityData(JsonElement entity) {
             EntityData data = new() { Name = entity.GetProperty("name").GetString() };
             foreach (JsonProperty property in entity.EnumerateObject()) {
                 switch (property.Name) {

@@ -194,7 +194,6 @@ namespace Monocle {
         public bool Active = true;
         public bool Visible = true;
         public bool Collidable = true;
-        public int Depth;
         public readonly ComponentList Components = new();
         private Collider collider;
 
@@ -328,7 +327,7 @@ namespace Monocle {
         }
 
         public virtual void Render() {
-            foreach (Entity entity in Entities.OrderByDescending(entity => entity.Depth).ToArray()) {
+            foreach (Entity entity in Entities.ToArray()) {
                 if (entity.Visible) {
                     entity.Render();
                 }
@@ -419,7 +418,7 @@ namespace Monocle {
     }
 
     public class Tween : Component {
-        public enum TweenMode { Persist, Oneshot, Looping, YoyoOneshot, YoyoLooping }
+        public enum TweenMode { Oneshot, YoyoLooping }
 
         public Action<Tween> OnUpdate;
         public float Percent;
@@ -449,10 +448,8 @@ namespace Monocle {
             Eased = easer?.Invoke(Percent) ?? Percent;
             OnUpdate?.Invoke(this);
             if (timeLeft <= 0f) {
-                if (mode == TweenMode.YoyoLooping || mode == TweenMode.YoyoOneshot && !reverse) {
+                if (mode == TweenMode.YoyoLooping) {
                     reverse = !reverse;
-                    timeLeft = duration;
-                } else if (mode == TweenMode.Looping) {
                     timeLeft = duration;
                 } else {
                     Active = false;
@@ -467,8 +464,7 @@ namespace Monocle {
         public float Value;
         private float duration, frequency, timer;
 
-        public static Wiggler Create(float duration, float frequency, Action<float> onChange = null, bool start = false, bool removeSelfOnFinish = false) =>
-            new() { duration = duration, frequency = frequency, Active = start };
+        public static Wiggler Create(float duration, float frequency) => new() { duration = duration, frequency = frequency, Active = false };
 
         public void Start() {
             timer = 0f;
