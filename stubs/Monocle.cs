@@ -382,7 +382,6 @@ namespace Monocle {
         private readonly Stack<IEnumerator> enumerators = new();
         private readonly bool removeOnComplete;
         private float waitTimer;
-        public bool Finished;
 
         public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) {
             enumerators.Push(functionCall);
@@ -409,7 +408,6 @@ namespace Monocle {
                 }
                 enumerators.Pop();
             }
-            Finished = true;
             Active = false;
             if (removeOnComplete) {
                 RemoveSelf();
