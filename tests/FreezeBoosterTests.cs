@@ -55,7 +55,14 @@ public class FreezeBoosterTests : ModTest {
         Assert.True(booster.BoostingPlayer);
         level.CoreMode = Session.CoreModes.Cold;
         Assert.Equal("objects/boosterRed/", booster.sprite.Path);
-        Run(level, 1.3f);
+        Run(level, 0.5f);
+        Player player = Get<Player>(level);
+        player.Position = new Vector2(60f, 96f);
+        player.Speed = Vector2.Zero;
+        Run(level, 1 / 60f);
+        Assert.True(player.Speed.Y > 0f);   // falls: a respawning booster neither bounces nor takes the player
+        Assert.False(booster.BoostingPlayer);
+        Run(level, 0.8f);
         Assert.Equal("objects/DorsaTra/freezeBoosterRed/", booster.sprite.Path);
     }
 

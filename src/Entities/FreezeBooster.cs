@@ -149,13 +149,14 @@ namespace Celeste.Mod.DorsaTra.Entities {
 			}
 
 			/// <summary>
-			/// Runs for every Booster but acts only on a FreezeBooster in ice mode: frozen, it can't be
-			/// entered, so the player is bounced off its centre and it wiggles away from the player.
-			/// Every other case enters through orig.
+			/// Runs for every Booster but acts only on an idle FreezeBooster in ice mode: frozen, it can't
+			/// be entered, so the player is bounced off its centre and it wiggles away from the player.
+			/// Every other case, a busy or respawning one included, goes through orig.
 			/// </summary>
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public static void Booster_OnPlayer(On.Celeste.Booster.orig_OnPlayer orig, Booster self, Player player) {
-                if (self is FreezeBooster booster && booster.iceMode) {
+                if (self is FreezeBooster booster && booster.iceMode
+                    && booster.respawnTimer <= 0f && booster.cannotUseTimer <= 0f && !booster.BoostingPlayer) {
                     Audio.Play("event:/game/06_reflection/feather_state_bump", booster.Position);
                     player.PointBounce(booster.Center);
                     booster.moveWiggleDir = (booster.Center - player.Center).SafeNormalize(Vector2.UnitY);
