@@ -144,13 +144,10 @@ namespace Celeste {
     }
 
     public class BloomPoint : Component {
-        public Vector2 Position;
-        public float Alpha, Radius;
+        public float Alpha;
 
         public BloomPoint(Vector2 position, float alpha, float radius) : base(false, true) {
-            Position = position;
             Alpha = alpha;
-            Radius = radius;
         }
     }
 
@@ -165,14 +162,11 @@ namespace Celeste {
     }
 
     public class PlayerHair : Component {
-        public PlayerSprite Sprite;
         public Color Color, Border;
         public Facings Facing;
         public bool SimulateMotion = true, DrawPlayerSpriteOutline;
 
-        public PlayerHair(PlayerSprite sprite) : base(true, true) {
-            Sprite = sprite;
-        }
+        public PlayerHair(PlayerSprite sprite) : base(true, true) { }
     }
 
     public class Holdable : Component { }
@@ -220,11 +214,7 @@ namespace Celeste {
         public bool Check(Water water) => Entity.CollideCheck(water);
     }
 
-    public struct CollisionData {
-        public Vector2 Direction, Moved;
-        public Platform Hit;
-        public Solid Pusher;
-    }
+    public struct CollisionData { }
 
     public delegate void Collision(CollisionData data);
 
@@ -287,16 +277,16 @@ namespace Celeste {
             return MoveVExact(move, onCollide, pusher);
         }
 
-        public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null) => MoveExact(Vector2.UnitX, moveH, onCollide, pusher);
+        public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null) => MoveExact(Vector2.UnitX, moveH, onCollide);
 
-        public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null) => MoveExact(Vector2.UnitY, moveV, onCollide, pusher);
+        public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null) => MoveExact(Vector2.UnitY, moveV, onCollide);
 
-        private bool MoveExact(Vector2 axis, int move, Collision onCollide, Solid pusher) {
+        private bool MoveExact(Vector2 axis, int move, Collision onCollide) {
             Vector2 step = axis * Math.Sign(move);
             for (int moved = 0; moved != move; moved += Math.Sign(move)) {
-                if (CollideFirst<Solid>(Position + step) is { } solid) {
+                if (CollideCheck<Solid>(Position + step)) {
                     movementCounter -= movementCounter * axis;
-                    onCollide?.Invoke(new CollisionData { Direction = step, Moved = axis * moved, Hit = solid, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData());
                     return true;
                 }
                 Position += step;
@@ -366,8 +356,7 @@ namespace Celeste {
 
     /// <summary>
     /// Falls in the normal state, swims through SwimUpdate while in water, is held in place while
-    /// boosting or a dummy; enters triggers and, unless inside a booster, touches player colliders
-    /// after moving. It has no dash of its own.
+    /// boosting or a dummy; enters triggers and touches player colliders after moving. It has no dash of its own.
     /// </summary>
     [Tracked]
     public class Player : Actor {
@@ -427,7 +416,7 @@ namespace Celeste {
                 }
             }
             foreach (PlayerCollider collider in Scene.Tracker.GetComponents<PlayerCollider>()) {
-                if (collider.Entity?.Collidable == true && StateMachine.State != StBoost) {
+                if (collider.Entity?.Collidable == true) {
                     collider.Check(this);
                 }
             }
@@ -618,12 +607,10 @@ namespace Celeste {
     /// </summary>
     public class BreathingMinigame : Entity {
         public bool winnable, Pausing, Completed, TextShown;
-        public BreathingRumbler rumbler;
         public float bgAlpha;
 
         public BreathingMinigame(bool winnable = true, BreathingRumbler rumbler = null) {
             this.winnable = winnable;
-            this.rumbler = rumbler;
             Add(new Coroutine(Routine()));
         }
 
@@ -723,7 +710,7 @@ namespace Celeste {
             }
 
             public Vector2 Position, Outwards;
-            public float Width, BodyHeight, Extent;
+            public float Width, Extent;
             public readonly List<Ripple> Ripples = new();
             public readonly List<Tension> Tensions = new();
             public readonly Vector2[] Mesh;
@@ -734,7 +721,6 @@ namespace Celeste {
                 Position = position;
                 Outwards = outwards;
                 Width = width;
-                BodyHeight = bodyHeight;
                 Mesh = new Vector2[(int) (width / 4f) + 2];
             }
 

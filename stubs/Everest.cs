@@ -40,12 +40,10 @@ namespace Celeste.Mod {
         public abstract void Unload();
     }
 
-    public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+    public enum LogLevel { Verbose }
 
     public static class Logger {
-        public static readonly Dictionary<string, LogLevel> Levels = new();
-
-        public static void SetLogLevel(string tag, LogLevel level) => Levels[tag] = level;
+        public static void SetLogLevel(string tag, LogLevel level) { }
     }
 
     /// <summary>The loader's part that the mod can't do itself: content, maps and the frame loop.</summary>

@@ -135,9 +135,6 @@ namespace Monocle {
         public Vector2 AbsoluteCenter => Entity.Position + Position;
 
         public override bool Collide(Collider other) {
-            if (other is Circle circle) {
-                return Vector2.Distance(AbsoluteCenter, circle.AbsoluteCenter) < Radius + circle.Radius;
-            }
             Vector2 closest = Vector2.Clamp(AbsoluteCenter, new Vector2(other.AbsoluteLeft, other.AbsoluteTop),
                 new Vector2(other.AbsoluteLeft + other.Width, other.AbsoluteTop + other.Height));
             return Vector2.DistanceSquared(closest, AbsoluteCenter) < Radius * Radius;
@@ -153,8 +150,6 @@ namespace Monocle {
             Active = active;
             Visible = visible;
         }
-
-        public Scene Scene => Entity?.Scene;
 
         public virtual void Added(Entity entity) => Entity = entity;
         public virtual void Removed(Entity entity) => Entity = null;
@@ -416,18 +411,17 @@ namespace Monocle {
     }
 
     public class Tween : Component {
-        public enum TweenMode { Oneshot, YoyoLooping }
+        public enum TweenMode { YoyoLooping }
 
         public Action<Tween> OnUpdate;
         public float Percent;
         public float Eased;
-        private TweenMode mode;
         private Easer easer;
         private float duration, timeLeft;
         private bool reverse;
 
         public static Tween Create(TweenMode mode, Easer easer = null, float duration = 1f, bool start = false) {
-            Tween tween = new() { mode = mode, easer = easer, duration = duration, Active = false };
+            Tween tween = new() { easer = easer, duration = duration, Active = false };
             if (start) {
                 tween.Start();
             }
@@ -446,12 +440,8 @@ namespace Monocle {
             Eased = easer?.Invoke(Percent) ?? Percent;
             OnUpdate?.Invoke(this);
             if (timeLeft <= 0f) {
-                if (mode == TweenMode.YoyoLooping) {
-                    reverse = !reverse;
-                    timeLeft = duration;
-                } else {
-                    Active = false;
-                }
+                reverse = !reverse;
+                timeLeft = duration;
             }
         }
     }
@@ -554,9 +544,6 @@ namespace Monocle {
             AtlasPath = atlasPath;
             ClipRect = clipRect;
         }
-
-        public int Width => ClipRect.Width;
-        public int Height => ClipRect.Height;
 
         public MTexture GetSubtexture(int x, int y, int width, int height, MTexture applyTo = null) =>
             new(AtlasPath, new Rectangle(ClipRect.X + x, ClipRect.Y + y, width, height));
