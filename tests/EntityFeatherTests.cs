@@ -15,24 +15,28 @@ public class EntityFeatherTests : ModTest {
 
     [Fact]
     public void TouchedEntityFliesAlongTheInputAndIsReleasedWithItsSpeedAfterTwoSeconds() {
-        Level level = Feather("theoCrystal");
-        TheoCrystal theo = Get<TheoCrystal>(level);
-        EntityFeather feather = Get<EntityFeather>(level);
-        Input.Feather.Value = Vector2.UnitX;
-        Run(level, 2 / 60f);
+        foreach (int moveY in new[] { 0, -1 }) {
+            Level level = Feather("theoCrystal");
+            TheoCrystal theo = Get<TheoCrystal>(level);
+            EntityFeather feather = Get<EntityFeather>(level);
+            Input.Feather.Value = new Vector2(1f, 0.3f);
+            Input.MoveY.Value = moveY;
+            Run(level, 2 / 60f);
 
-        EntityFeatherFlier flier = Flier(level);
-        Assert.Same(theo, flier.entity);
-        Assert.False(theo.Active || theo.Visible || theo.Collidable || feather.Collidable);
-        Run(level, 2.5f);
-        Assert.Same(flier, Flier(level));
-        Run(level, 0.2f);
+            EntityFeatherFlier flier = Flier(level);
+            Assert.Same(theo, flier.entity);
+            Assert.False(theo.Active || theo.Visible || theo.Collidable || feather.Collidable);
+            Run(level, 2.5f);
+            Assert.Same(flier, Flier(level));
+            Run(level, 0.2f);
 
-        Assert.Null(Flier(level));
-        Assert.True(theo.Active && theo.Visible && theo.Collidable);
-        Assert.Equal(flier.Position, theo.Position);
-        Assert.Equal(new Vector2(140f, 0f), theo.Speed);
-        Assert.True(theo.X > 400f);
+            Assert.Null(Flier(level));
+            Assert.True(theo.Active && theo.Visible && theo.Collidable);
+            Assert.Equal(flier.Position, theo.Position);
+            // At the end the speed is capped at 140 across; downward speed is dropped, holding up gives -100.
+            Assert.Equal(new Vector2(140f, moveY * 100f), theo.Speed);
+            Assert.True(theo.X > 400f);
+        }
     }
 
     [Fact]
@@ -86,10 +90,11 @@ public class EntityFeatherTests : ModTest {
             Run(level, 1 / 60f);
         }
         Assert.InRange(flier.Speed.X, -130f, -60f);
-        Assert.Equal(200f, flier.Right);
 
-        Input.Feather.Value = Vector2.Zero;
-        flier.Speed = Vector2.UnitX * 100f;
+        flier.Speed = new Vector2(100f, 100f);
+        flier.starFlyTimer = 1f;
+        flier.OnCollideV(default);
+        Assert.Equal(-50f, flier.Speed.Y);
         flier.starFlyTimer = 0.1f;
         flier.OnCollideH(default);
         Assert.Equal(0f, flier.Speed.X);

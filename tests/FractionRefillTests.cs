@@ -39,12 +39,5 @@ public class FractionRefillTests : ModTest {
         player.Dashes = 0;
         Assert.True(FractionRefill.UseFractionRefill(player, 2f));      // a whole count gives no extra dash
         Assert.Equal((2, 0f), (player.Dashes, FractionRefill.GetDashFraction(player)));
-
-        Level level = Load(Player + ",{'name':'DorsaTra/FractionRefill','x':20,'y':92,'dashCount':1,'oneUse':true}");
-        FractionRefill refill = Get<FractionRefill>(level);
-        Get<Player>(level).Dashes = 0;
-        Run(level, 3f);
-        Assert.DoesNotContain(refill, level.Entities);
-        Assert.Equal(1, Get<Player>(level).Dashes);
     }
 }

@@ -30,6 +30,8 @@ public class FreezeBoosterTests : ModTest {
         Run(level, 1 / 60f);
         Assert.True(booster.BoostingPlayer);
         Assert.Equal(Player.StBoost, player.StateMachine.State);
+
+        Assert.Contains("DorsaTra", Get<FreezeBooster>(Booster(",'notCoreMode':true", "Hot")).sprite.Path);   // notCoreMode starts frozen
     }
 
     [Fact]
@@ -39,8 +41,9 @@ public class FreezeBoosterTests : ModTest {
             FreezeBooster booster = Get<FreezeBooster>(level);
             Run(level, 1 / 60f);
             Assert.Equal(notCoreMode, booster.sprite.Path.Contains("DorsaTra"));
+            level.CoreMode = Session.CoreModes.Cold;
+            Assert.Equal(notCoreMode, booster.sprite.Path.Contains("DorsaTra"));   // no listener in flag mode
             level.Session.SetFlag("frozen");
-            level.CoreMode = Session.CoreModes.Cold;   // no listener in flag mode
             Run(level, 1 / 60f);
             Assert.Equal(!notCoreMode, booster.sprite.Path.Contains("DorsaTra"));
         }

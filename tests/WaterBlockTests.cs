@@ -14,7 +14,7 @@ public class WaterBlockTests : ModTest {
     [Fact]
     public void AMovingBlockCarriesASwimmerThroughTheSwimHookOrMovesALegacyRiderDirectly() {
         foreach (bool legacy in new[] { false, true }) {
-            Level level = Block($",'nodes':[[172,100]],'movePlayer':true,'legacyMovePlayer':{legacy.ToString().ToLower()}",
+            Level level = Block($",'nodes':[[172,132]],'movePlayer':true,'legacyMovePlayer':{legacy.ToString().ToLower()}",
                 ",{'name':'player','x':132,'y':160}");
             WaterBlock block = Get<WaterBlock>(level);
             Player player = Get<Player>(level);
@@ -27,6 +27,7 @@ public class WaterBlockTests : ModTest {
                 Assert.Equal(block.X - 100f, player.X - 132f);
             } else {
                 Assert.Equal(block.playerSpeedAddX, player.Speed.X, 5f);
+                Assert.Equal(block.playerSpeedAddY - 60f, player.Speed.Y, 5f);   // rising under water, carried down
                 Assert.InRange(player.X - 132f, 5f, block.X - 100f);
             }
         }
@@ -47,10 +48,14 @@ public class WaterBlockTests : ModTest {
         List<string> drawn = Host.RenderFrame(level);
         Assert.Equal("Rect 0,0 32x32 " + displacement, Assert.Single(drawn, line => line.EndsWith(displacement)));
 
+        block.TopSurface.DoRipple(block.TopSurface.Position, 1f);
         Run(level, 1 / 60f);
         Assert.Equal(1, water.TopSurface.rayStartIndex);
         Assert.Equal(0, block.TopSurface.rayStartIndex);   // rendering updated it up to the rays only
         Assert.Equal(new Vector2(100f, 1f), block.TopSurface.Mesh[0]);
+        Assert.Equal(0f, block.TopSurface.Ripples[0].Percent);   // a block's surfaces age only as it renders
+        Host.RenderFrame(level);
+        Assert.Equal(1 / 60f, block.TopSurface.Ripples[0].Percent);
     }
 
     [Fact]
@@ -70,7 +75,7 @@ public class WaterBlockTests : ModTest {
 
     [Fact]
     public void ThePlayerPullsTheSidesWithTensionNearThemUntilItLeaves() {
-        Level level = Block(",'topTension':true,'bottomTension':true", ",{'name':'player','x':132,'y':120}");
+        Level level = Block(",'topTension':true,'bottomTension':true,'leftTension':true,'rightTension':true", ",{'name':'player','x':132,'y':120}");
         WaterBlock block = Get<WaterBlock>(level);
         Player player = Get<Player>(level);
         Run(level, 1 / 60f);
@@ -82,6 +87,12 @@ public class WaterBlockTests : ModTest {
         Assert.Empty(block.TopSurface.Tensions);
         Assert.Equal(1f / 3f, Assert.Single(block.BottomSurface.Tensions).Strength, 4);
         Assert.Same(block.playerBottomTension, block.BottomSurface.Tensions[0]);
+
+        foreach ((float x, float left, float right) in new[] { (106f, 0.5f, 0f), (161f, 0f, 0.75f) }) {
+            player.Position = new Vector2(x, 140f);
+            Run(level, 1 / 60f);
+            Assert.Equal((left, right), (Assert.Single(block.LeftSurface.Tensions).Strength, Assert.Single(block.RightSurface.Tensions).Strength));
+        }
 
         player.Position = new Vector2(300f, 160f);
         Run(level, 1 / 60f);
@@ -114,7 +125,7 @@ public class WaterBlockTests : ModTest {
     [Fact]
     public void CollidingMovesStopBeforeSolidsWaterAndJumpThrusAndBreakDashBlocks() {
         Level level = Load("{'name':'DorsaTra/WaterBlock','x':0,'y':0,'width':16,'height':16},{'name':'solid','x':20,'y':0,'width':8,'height':16}," +
-            "{'name':'water','x':0,'y':-30,'width':16,'height':8},{'name':'jumpThru','x':0,'y':22,'width':16},{'name':'dashBlock','x':-20,'y':0,'width':8,'height':40}");
+            "{'name':'water','x':0,'y':-30,'width':16,'height':8},{'name':'jumpThru','x':0,'y':22,'width':16},{'name':'jumpThru','x':0,'y':-10,'width':16},{'name':'dashBlock','x':-20,'y':0,'width':8,'height':40}");
         WaterBlock block = Get<WaterBlock>(level);
         List<(Vector2 Direction, Vector2 Moved, Platform Hit)> hits = new();
         Action<Vector2, Vector2, Platform> onCollide = (direction, moved, hit) => hits.Add((direction, moved, hit));
@@ -124,13 +135,12 @@ public class WaterBlockTests : ModTest {
         Assert.Equal((Vector2.UnitX, Vector2.UnitX * 4f), (hits[0].Direction, hits[0].Moved));
         Assert.IsType<Solid>(hits[0].Hit);
 
-        Assert.True(block.MoveVCollideSolids(-30f, false, onCollide));
+        Assert.True(block.MoveVCollideSolids(-30f, false, onCollide));   // up through the jump-thru at -10
         Assert.Equal(-22f, block.Y);
         Assert.Null(hits[1].Hit);   // stopped by water
         Assert.True(block.MoveVCollideSolids(40f, false, onCollide));
         Assert.Equal(6f, block.Y);
         Assert.IsType<JumpThru>(hits[2].Hit);
-        Assert.False(block.MoveVCollideSolids(-6f, false));   // a jump-thru doesn't stop upward moves
 
         DashBlock dashBlock = Get<DashBlock>(level);
         Assert.True(block.MoveHCollideSolids(-30f, false));
@@ -142,24 +152,35 @@ public class WaterBlockTests : ModTest {
 
     [Fact]
     public void ShakesForAGivenTimeOrUntilStoppedAndFindsItsPlayerRider() {
-        Level level = Block("", ",{'name':'player','x':132,'y':140}");
+        Level level = Block(",'movePlayer':true", ",{'name':'player','x':132,'y':140}");
         WaterBlock block = Get<WaterBlock>(level);
-        Assert.Same(Get<Player>(level), block.GetPlayerRider());
-        Get<Player>(level).Position = new Vector2(300f, 0f);
+        Player player = Get<Player>(level);
+        Assert.Same(player, block.GetPlayerRider());
+        block.MoveHExact(-2);
+        block.MoveVExact(3);
+        Assert.Equal(new Vector2(130f, 143f), player.Position);   // the legacy carry moves the rider
+        foreach (float y in new[] { 111f, 178f }) {   // overlapping the block only where it is, or only 8 px lower
+            player.Y = y;
+            Assert.Null(block.GetPlayerRider());
+        }
+        player.Position = new Vector2(300f, 0f);
         Assert.False(block.HasPlayerRider());
 
-        bool shook = false;
-        block.StartShaking(0.5f);
-        for (int frame = 0; frame < 30; frame++) {
-            Run(level, 1 / 60f);
-            shook |= block.Shake != Vector2.Zero;
+        bool ShookWithin(int frames) {
+            bool shook = false;
+            for (int frame = 0; frame < frames; frame++) {
+                Run(level, 1 / 60f);
+                shook |= block.Shake != Vector2.Zero;
+            }
+            return shook;
         }
-        Assert.True(shook);
+        block.StartShaking(0.5f);
+        Assert.True(ShookWithin(30));
         Assert.Equal(Vector2.Zero, block.Shake);
         block.StartShaking();
         Run(level, 1f);
+        Assert.True(ShookWithin(30));   // with no time it shakes until stopped
         block.StopShaking();
         Assert.Equal(Vector2.Zero, block.Shake);
-
     }
 }
