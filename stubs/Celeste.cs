@@ -356,7 +356,8 @@ namespace Celeste {
 
     /// <summary>
     /// Falls in the normal state, swims through SwimUpdate while in water, is held in place while
-    /// boosting or a dummy; enters triggers and touches player colliders after moving. It has no dash of its own.
+    /// boosting or a dummy; enters triggers and touches player colliders after moving. It has no
+    /// dash of its own.
     /// </summary>
     [Tracked]
     public class Player : Actor {
