@@ -53,6 +53,19 @@ public class EntityFeatherTests : ModTest {
         Run(level, 2 / 60f);
         Assert.Null(player.Holding);
         Assert.NotNull(Flier(level));
+
+        // An item the player holds that is not the touched one stays held; with no player, the holdable still flies.
+        level = Feather("glider");
+        player = Get<Player>(level);
+        Holdable other = player.Holding = new Holdable();
+        Run(level, 2 / 60f);
+        Assert.Same(other, player.Holding);
+        Assert.NotNull(Flier(level));
+
+        level = Feather("glider");
+        Get<Player>(level).RemoveSelf();
+        Run(level, 2 / 60f);
+        Assert.NotNull(Flier(level));
     }
 
     [Fact]

@@ -95,10 +95,10 @@ public class EntityFeather : FlyFeather
                 return;
             }
 
-            if (entity.Get<Holdable>() is { }) {
-                // A holdable entity is dropped first so the player no longer carries it while it
-                // flies.
-                level.Tracker.GetEntity<Player>().Drop();
+            if (entity.Get<Holdable>() is { } holdable && level.Tracker.GetEntity<Player>() is { } player && player.Holding == holdable) {
+                // A holdable entity the player carries is dropped first so the player no longer
+                // carries it while it flies.
+                player.Drop();
             }
 
             Audio.Play(shielded ? "event:/game/06_reflection/feather_bubble_get" : "event:/game/06_reflection/feather_get", Position);
