@@ -426,9 +426,9 @@ namespace Celeste.Mod.DorsaTra.Entities
             } else {
                 LiftSpeed.Y = moveV / Engine.DeltaTime;
             }
-            // Set before the whole-pixel check, so a sub-pixel frame leaves the raw distance, not
-            // a speed, in playerSpeedAddY.
-            playerSpeedAddY =  moveV;
+            // Set before the whole-pixel check, so a sub-pixel frame also leaves its speed in
+            // playerSpeedAddY.
+            playerSpeedAddY =  moveV / Engine.DeltaTime;
             movementCounter.Y += moveV;
             int move = (int)Math.Round((double)movementCounter.Y);
             if (move != 0) {
