@@ -47,20 +47,20 @@ public class Gorb : Entity
     public override void Update()
     {
         base.Update();
-        Player entity = base.Scene.Tracker.GetEntity<Player>();
-        if (entity != null)
+        Player player = Scene.Tracker.GetEntity<Player>();
+        if (player != null)
         {
             // The goal sits 60 px to the side of the player given by dir and 80 px above them.
-            float target = entity.X + (float)(60 * dir);
-            float target2 = entity.Y - 80f;
-            SpeedX = Calc.Approach(SpeedX, Calc.Approach(base.X, target, 1.5f) - base.X, 0.1f);
-            SpeedY = Calc.Approach(SpeedY, Calc.Approach(base.Y, target2, 1.5f) - base.Y, 0.1f);
-            SpeedY = MathHelper.Lerp((float)Math.Sin(Sinner), Calc.Approach(base.Y, target2, 1.5f) - base.Y, 0.1f);
+            float targetX = player.X + 60 * dir;
+            float targetY = player.Y - 80f;
+            SpeedX = Calc.Approach(SpeedX, Calc.Approach(X, targetX, MaxSpeedX) - X, AccelX);
+            SpeedY = Calc.Approach(SpeedY, Calc.Approach(Y, targetY, MaxSpeedY) - Y, AccelY);
+            SpeedY = MathHelper.Lerp((float)Math.Sin(Sinner), Calc.Approach(Y, targetY, MaxSpeedY) - Y, 0.1f);
             Position += Speed;
 
             // Multiplying both sides by dir lets one test serve both sweep directions. Once the
             // goal is reached or passed, the side flips and the Gorb heads for the other one.
-            if (base.X * (float)dir >= target * (float)dir)
+            if (X * dir >= targetX * dir)
             {
                 dir *= -1;
             }
