@@ -67,10 +67,9 @@ public class EntityFeatherFlier : Actor
         starFlyBloom.Alpha = 0f;
         Add(new Coroutine(StarFlyCoroutine(), true));
         if (starFlyLoopSfx == null) {
-            SoundSource soundSource;
-            Add(soundSource = starFlyLoopSfx = new SoundSource());
+            Add(starFlyLoopSfx = new SoundSource());
             starFlyLoopSfx.DisposeOnTransition = false;
-            Add(soundSource = starFlyWarningSfx = new SoundSource());
+            Add(starFlyWarningSfx = new SoundSource());
             starFlyWarningSfx.DisposeOnTransition = false;
         }
 
@@ -127,34 +126,34 @@ public class EntityFeatherFlier : Actor
             Speed = Calc.Approach(Speed, Vector2.Zero, 1000f * Engine.DeltaTime);
         } else {
             // With no feather input the last direction is kept, and the target speed drops to 91.
-            Vector2 value = Input.Feather.Value;
-            bool flag = false;
-            if (value == Vector2.Zero) {
-                flag = true;
-                value = starFlyLastDir;
+            Vector2 aim = Input.Feather.Value;
+            bool noInput = false;
+            if (aim == Vector2.Zero) {
+                noInput = true;
+                aim = starFlyLastDir;
             }
 
-            Vector2 vector = Calc.SafeNormalize(Speed, Vector2.Zero);
-            Vector2 vector2 = starFlyLastDir =
-                vector == Vector2.Zero ? value : Calc.RotateTowards(vector, Calc.Angle(value), 320f * (MathF.PI / 180f) * Engine.DeltaTime);
-            float num;
-            if (flag) {
+            Vector2 direction = Calc.SafeNormalize(Speed, Vector2.Zero);
+            Vector2 newDirection = starFlyLastDir =
+                direction == Vector2.Zero ? aim : Calc.RotateTowards(direction, Calc.Angle(aim), 320f * (MathF.PI / 180f) * Engine.DeltaTime);
+            float targetSpeed;
+            if (noInput) {
                 starFlySpeedLerp = 0f;
-                num = 91f;
-            } else if (vector2 != Vector2.Zero && Vector2.Dot(vector2, value) >= 0.45f) {
+                targetSpeed = 91f;
+            } else if (newDirection != Vector2.Zero && Vector2.Dot(newDirection, aim) >= 0.45f) {
                 starFlySpeedLerp = Calc.Approach(starFlySpeedLerp, 1f, Engine.DeltaTime / 1f);
-                num = MathHelper.Lerp(140f, 190f, starFlySpeedLerp);
+                targetSpeed = MathHelper.Lerp(140f, 190f, starFlySpeedLerp);
             } else {
                 starFlySpeedLerp = 0f;
-                num = 140f;
+                targetSpeed = 140f;
             }
 
-            starFlyLoopSfx.Param("feather_speed", flag ? 0f : 1f);
-            float num2 = Speed.Length();
+            starFlyLoopSfx.Param("feather_speed", noInput ? 0f : 1f);
+            float speed = Speed.Length();
             // Speed moves toward the target at 1000 per second; e.g. 250 to 140 takes about 0.11
             // seconds.
-            num2 = Calc.Approach(num2, num, 1000f * Engine.DeltaTime);
-            Speed = vector2 * num2;
+            speed = Calc.Approach(speed, targetSpeed, 1000f * Engine.DeltaTime);
+            Speed = newDirection * speed;
             if (level.OnInterval(0.02f)) {
                 level.Particles.Emit(FlyFeather.P_Flying, 1, Center, Vector2.One * 2f, Calc.Angle(-Speed));
             }
@@ -238,16 +237,15 @@ public class EntityFeatherFlier : Actor
         SceneAs<Level>().Displacement.AddBurst(Center, 0.25f, 8f, 32f, 1f);
         starFlyTransforming = false;
         starFlyTimer = 2f;
-        Vector2 vector = Input.Feather.Value;
-        if (vector == Vector2.Zero) {
-            vector = Vector2.UnitX * (float)Facing;
+        Vector2 direction = Input.Feather.Value;
+        if (direction == Vector2.Zero) {
+            direction = Vector2.UnitX * (float)Facing;
         }
 
-        Speed = vector * 250f;
-        Vector2 shakeDir = vector;
-        SceneAs<Level>().Particles.Emit(FlyFeather.P_Boost, 12, Center, Vector2.One * 4f, Calc.Angle(-vector));
+        Speed = direction * 250f;
+        SceneAs<Level>().Particles.Emit(FlyFeather.P_Boost, 12, Center, Vector2.One * 4f, Calc.Angle(-direction));
         Input.Rumble(RumbleStrength.Strong, RumbleLength.Medium);
-        SceneAs<Level>().DirectionalShake(shakeDir);
+        SceneAs<Level>().DirectionalShake(direction);
         // from original code
         while (starFlyTimer > 0.5f) {
             yield return null;
