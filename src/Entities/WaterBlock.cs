@@ -131,10 +131,10 @@ namespace Celeste.Mod.DorsaTra.Entities
 
                 Vector2 pos = component.AbsoluteCenter;
                 Entity entity = component.Entity;
-                bool flag1 = containsB.Contains(component);
-                bool flag2 = component.Check(this);
+                bool wasInside = containsB.Contains(component);
+                bool isInside = component.Check(this);
                   
-                if (flag1 != flag2){
+                if (wasInside != isInside){
                     // On an exact tie between diffX and diffY, no side ripples.
                     float diffX = Math.Abs((pos.X - Center.X) / Width);
                     float diffY = Math.Abs((pos.Y - Center.Y) / Height);
@@ -148,7 +148,7 @@ namespace Celeste.Mod.DorsaTra.Entities
                     } else if (pos.X > Center.X && diffX > diffY && RightSurface is not null){
                         RightSurface.DoRipple(pos, 1.0f);
                     }
-                    if (flag1) {
+                    if (wasInside) {
                         containsB.Remove(component);
                     } else {
                         containsB.Add(component);                        
@@ -158,7 +158,7 @@ namespace Celeste.Mod.DorsaTra.Entities
                 if (entity is not Player) {
                     continue;
                 }
-                if (DoBottomSurfaceTension && flag2 && entity.Y > Bottom - 8.0f) {
+                if (DoBottomSurfaceTension && isInside && entity.Y > Bottom - 8.0f) {
                     if (playerBottomTension == null) {
                         playerBottomTension = BottomSurface.SetTension(entity.Position, 0);
                     }
@@ -170,7 +170,7 @@ namespace Celeste.Mod.DorsaTra.Entities
                 }
                 // The top tension is kept with extra 16px offsets, since entity.Y is the player's
                 // feet. Strength rises from 0 at Top+24 to 1 at Top+12.
-                if (DoTopSurfaceTension && flag2 && entity.Y < Top + 8.0f + 16.0f) {
+                if (DoTopSurfaceTension && isInside && entity.Y < Top + 8.0f + 16.0f) {
                     if (playerTopTension == null) {
                         playerTopTension = TopSurface.SetTension(entity.Position, 0);
                     }
@@ -180,7 +180,7 @@ namespace Celeste.Mod.DorsaTra.Entities
                     TopSurface.RemoveTension(playerTopTension);
                     playerTopTension = null;
                 }
-                if (DoLeftSurfaceTension && flag2 && entity.X > Left - 8.0f) {
+                if (DoLeftSurfaceTension && isInside && entity.X > Left - 8.0f) {
                     if (playerLeftTension == null) {
                         playerLeftTension = LeftSurface.SetTension(entity.Position, 0);
                     }
@@ -192,7 +192,7 @@ namespace Celeste.Mod.DorsaTra.Entities
                     LeftSurface.RemoveTension(playerLeftTension);
                     playerLeftTension = null;
                 }
-                if (DoRightSurfaceTension && flag2 && entity.X < Right + 8.0f) {
+                if (DoRightSurfaceTension && isInside && entity.X < Right + 8.0f) {
                     if (playerRightTension == null) {
                         playerRightTension = RightSurface.SetTension(entity.Position, 0);
                     }
@@ -283,14 +283,14 @@ namespace Celeste.Mod.DorsaTra.Entities
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Player GetPlayerRider() {
-            Player entity = Scene.Tracker.GetEntity<Player>();
-            if (entity == null)
+            Player player = Scene.Tracker.GetEntity<Player>();
+            if (player == null)
             {
                 return null;
             }
-            if (CollideCheck(entity, Position) && CollideCheck(entity, Position + Vector2.UnitY * 8f))
+            if (CollideCheck(player, Position) && CollideCheck(player, Position + Vector2.UnitY * 8f))
             {
-                return entity;
+                return player;
             }
             return null;
         }
@@ -585,20 +585,20 @@ namespace Celeste.Mod.DorsaTra.Entities
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             private static float Surface_GetSurfaceHeight(On.Celeste.Water.Surface.orig_GetSurfaceHeight_float orig, Surface self, float position) {
-                float num = orig(self, position);
+                float height = orig(self, position);
 
                 if (self is WaterBlockSurface) {
-                    num -= 5f;
+                    height -= 5f;
 
                     if (position < 8f) {
-                        num = Calc.LerpClamp(0f, num, Ease.CubeOut(position / 8f));
+                        height = Calc.LerpClamp(0f, height, Ease.CubeOut(position / 8f));
                     }
 
                     if (position > self.Width - 8) {
-                        num = Calc.LerpClamp(0f, num, Ease.CubeOut((self.Width - position) / 8f));
+                        height = Calc.LerpClamp(0f, height, Ease.CubeOut((self.Width - position) / 8f));
                     }
                 }
-                return num;
+                return height;
             }
     
             [MethodImpl(MethodImplOptions.NoInlining)]
