@@ -22,12 +22,12 @@ public class EntityFeather : FlyFeather
     List<Entity> entityList = new List<Entity>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public EntityFeather(Vector2 position, bool singleUse, String entityList)
+    public EntityFeather(Vector2 position, bool singleUse, string entities)
         : base(position, false, singleUse) {
         // Names are comma-separated and looked up without regard to case; unknown names are
         // dropped.
-        if (entityList != "") {
-            string[] entityNames = entityList.Split(",");
+        if (entities != "") {
+            string[] entityNames = entities.Split(",");
             foreach (string entityName in entityNames) {
                 Type entityType = FakeAssembly.GetFakeEntryAssembly().GetType(entityName, false, true);
                 if (entityType != null) {
